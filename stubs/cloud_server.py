@@ -120,9 +120,9 @@ class Api(BaseHTTPRequestHandler):
             return self.reply(404, {"success": False, "message": "Keine Version vorhanden."})
         name = max(names, key=version_of)
         notes = os.path.join(folder, name + ".txt")
-        self.reply(200, {"version": ".".join(map(str, version_of(name))), "mandatory": False,
+        self.reply(200, {"latest_version": ".".join(map(str, version_of(name))), "mandatory": False,
                          "notes": open(notes, encoding="utf-8").read() if os.path.exists(notes) else "",
-                         "url": f"http://{self.headers['Host']}/releases/{name}"})
+                         "download_url": f"http://{self.headers['Host']}/releases/{name}"})
 
     def download(self, name):
         path = os.path.join(args.data, "releases", name)
