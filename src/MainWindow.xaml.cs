@@ -432,15 +432,8 @@ namespace JalmeRo.Views
             {
                 // Listing and mapping run off the UI thread; entries are sorted newest first for
                 // the recent list. Failures leave the overview unchanged.
-                var items = await Task.Run(() => _sftp!.List("/").Select(f => new FileItem
-                {
-                    Name = f.Name,
-                    FullPath = f.FullName,
-                    IsDirectory = f.IsDirectory,
-                    Icon = f.IsDirectory ? "📁" : "📄",
-                    Size = f.IsDirectory ? 0 : f.Length,
-                    Modified = f.LastWriteTime
-                }).OrderByDescending(x => x.Modified).ToList());
+                var items = await Task.Run(() => _sftp!.List("/").Select(FileItem.From)
+                    .OrderByDescending(x => x.Modified).ToList());
                 _overview.SetFileCount(items.Count);
                 _overview.SetRecent(items);
             }

@@ -1,5 +1,6 @@
 using JalmeRo.Models;
 using JalmeRo.Services;
+using JalmeRo.ViewModels;
 using Xunit;
 
 namespace JalmeRo.Tests;
@@ -26,6 +27,22 @@ public class StorageTests(CloudStub stub)
 
         using var wrong = new SftpService(new SftpCreds { Host = auth.Sftp!.Host, Port = auth.Sftp.Port, Username = auth.Sftp.Username, Password = "falsch" });
         Assert.ThrowsAny<Exception>(wrong.Connect);
+    }
+
+    [Fact]
+    public async Task MediaAreFoundInEveryFolder()
+    {
+        var auth = await stub.LoginAsync();
+        var space = Path.Combine(stub.DataDir, "spaces", "s1");
+        Directory.CreateDirectory(Path.Combine(space, "urlaub", "tag1"));
+        File.WriteAllText(Path.Combine(space, "urlaub", "tag1", "strand.JPG"), "bild");
+        File.WriteAllText(Path.Combine(space, "urlaub", "clip.mp4"), "video");
+        File.WriteAllText(Path.Combine(space, "urlaub", "notiz.txt"), "text");
+        using var sftp = new SftpService(auth.Sftp!);
+        sftp.Connect();
+
+        var media = MediaItem.FindAll(sftp, "/").ToDictionary(m => m.FullPath, m => m.IsVideo);
+        Assert.Equal(new Dictionary<string, bool> { ["/urlaub/tag1/strand.JPG"] = false, ["/urlaub/clip.mp4"] = true }, media);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using Renci.SshNet.Sftp;
+
 namespace JalmeRo.Models;
 
 public sealed class FileItem
@@ -8,6 +10,16 @@ public sealed class FileItem
     public string Icon { get; set; } = "";
     public long Size { get; set; }
     public DateTime Modified { get; set; }
+
+    public static FileItem From(ISftpFile f) => new()
+    {
+        Name = f.Name,
+        FullPath = f.FullName,
+        IsDirectory = f.IsDirectory,
+        Icon = f.IsDirectory ? "📁" : "📄",
+        Size = f.IsDirectory ? 0 : f.Length,
+        Modified = f.LastWriteTime
+    };
 
     // Listen ohne Vorlage (z. B. "Zuletzt geändert") zeigen diese Zeile.
     public override string ToString() =>
