@@ -82,7 +82,8 @@ public partial class FilesPage : UserControl
     private async void Up_Click(object sender, RoutedEventArgs e)
     {
         if (CurrentPath == "/") return;
-        var parent = CurrentPath.TrimEnd('/')[..CurrentPath.TrimEnd('/').LastIndexOf('/')];
+        var trimmed = CurrentPath.TrimEnd('/');
+        var parent = trimmed[..trimmed.LastIndexOf('/')];
         await LoadDirectory(parent.Length == 0 ? "/" : parent);
     }
 }

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalmeRo.Tests;
 
-public class SettingsTests
+public class SettingsTests : IDisposable
 {
     private readonly string _folder;
 
@@ -14,6 +14,8 @@ public class SettingsTests
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         _folder = Path.Combine(home, "TorvaRio");
     }
+
+    public void Dispose() => Directory.Delete(Path.GetDirectoryName(_folder)!, true);
 
     [Fact]
     public void SavedValuesComeBackOnLoad()

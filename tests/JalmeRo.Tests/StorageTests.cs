@@ -49,7 +49,7 @@ public class StorageTests(CloudStub stub)
     public async Task SyncCopiesBothWaysUntilStopped()
     {
         var auth = await stub.LoginAsync();
-        var local = Directory.CreateTempSubdirectory("torvario-sync").FullName;
+        var local = Directory.CreateDirectory(Path.Combine(stub.DataDir, "lokal")).FullName;
         var cloud = Path.Combine(stub.DataDir, "spaces", "s2", "sync");
         Directory.CreateDirectory(Path.Combine(cloud, "fotos"));
         File.WriteAllText(Path.Combine(local, "lokal.txt"), "v1");

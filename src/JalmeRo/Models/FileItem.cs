@@ -11,6 +11,7 @@ public sealed class FileItem
     public long Size { get; set; }
     public DateTime Modified { get; set; }
 
+    /// <summary>Eintrag aus einem SFTP-Listing (Übersicht und Dateien).</summary>
     public static FileItem From(ISftpFile f) => new()
     {
         Name = f.Name,

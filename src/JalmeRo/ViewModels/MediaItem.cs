@@ -15,7 +15,7 @@ public sealed class MediaItem
     public DateTime Modified { get; set; }
 
     public override string ToString() =>
-        $"{(IsVideo ? "🎬" : "🖼")} {Name}   {FullPath}   {Size / 1048576.0:0.0} MB   {Modified:dd.MM.yyyy}";
+        $"{(IsVideo ? "🎬" : "🖼")} {FullPath}   {Size / 1048576.0:0.0} MB   {Modified:dd.MM.yyyy}";
 
     /// <summary>Alle Bilder und Videos unter folder, aus allen Unterordnern.</summary>
     public static List<MediaItem> FindAll(SftpService sftp, string folder)
