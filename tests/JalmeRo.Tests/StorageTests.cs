@@ -65,22 +65,28 @@ public class StorageTests(CloudStub stub)
 
         sync.Start();
         Assert.True(sync.Running);
-        await Until(() => LogService.Entries.ToList().Any(e => e.Source == "sync" && e.Level == "Fehler"));
+        await Until(() => Logged(e => e.Source == "sync" && e.Level == "Fehler"));
         settings.RemoteFolder = "/sync";
-        await Until(() => File.Exists(Path.Combine(cloud, "lokal.txt")) && File.Exists(Path.Combine(local, "fotos", "cloud.txt")));
+        // A copy is complete only once its log entry is written.
+        await Until(() => Logged(e => e.Message == "Hochgeladen: /sync/lokal.txt") && Logged(e => e.Message == "Heruntergeladen: /sync/fotos/cloud.txt"));
         Assert.Equal("aus der Cloud", File.ReadAllText(Path.Combine(local, "fotos", "cloud.txt")));
         Assert.Equal(cloudTime, File.GetLastWriteTimeUtc(Path.Combine(local, "fotos", "cloud.txt")));
 
         File.WriteAllText(Path.Combine(local, "lokal.txt"), "v2");
         File.SetLastWriteTimeUtc(Path.Combine(local, "lokal.txt"), DateTime.UtcNow.AddMinutes(1));
         await Until(() => File.ReadAllText(Path.Combine(cloud, "lokal.txt")) == "v2");
-        Assert.Contains(LogService.Entries.ToList(), e => e.Source == "sync" && e.Message.Contains("lokal.txt"));
+        Assert.True(Logged(e => e.Source == "sync" && e.Message.Contains("lokal.txt")));
 
         sync.Stop();
         Assert.False(sync.Running);
         File.WriteAllText(Path.Combine(local, "spaet.txt"), "zu spät");
         await Task.Delay(TimeSpan.FromSeconds(7));
         Assert.False(File.Exists(Path.Combine(cloud, "spaet.txt")));
+    }
+
+    private static bool Logged(Func<LogEntry, bool> match)
+    {
+        lock (LogService.Lock) return LogService.Entries.Any(match);
     }
 
     private static async Task Until(Func<bool> done)
