@@ -370,12 +370,13 @@ namespace JalmeRo.Views
                     if (_files == null)
                     {
                         _files = new FilesPage();
-                        if (_sftp != null) _files.Attach(_sftp);
                         _files.Changed += async () => await RefreshQuota();
-                        // The root is loaded only when the page is created; later visits keep the
-                        // folder the user was in.
-                        await _files.LoadDirectory("/");
                     }
+                    // Attach and the root listing wait until the session is connected, so a page
+                    // opened while connecting gets both on a later visit; after that, visits keep
+                    // the folder the user was in.
+                    if (_sftp?.IsConnected == true && _files.Attach(_sftp))
+                        await _files.LoadDirectory("/");
                     host.Content = _files;
                     break;
 

@@ -23,7 +23,13 @@ public partial class FilesPage : UserControl
         FileList.ItemsSource = Items;
     }
 
-    public void Attach(SftpService sftp) => _sftp = sftp;
+    /// <summary>Übernimmt die Sitzung; true, wenn sie neu ist.</summary>
+    public bool Attach(SftpService sftp)
+    {
+        if (_sftp == sftp) return false;
+        _sftp = sftp;
+        return true;
+    }
 
     /// <summary>Ordner zuerst, dann nach Namen. Ein Fehler lässt die bisherige Liste stehen.</summary>
     public async Task LoadDirectory(string path)
