@@ -239,6 +239,8 @@ namespace JalmeRo.Views
             var ask = MessageBox.Show("Wirklich abmelden? Gespeicherte Zugangsdaten werden geloescht.", "Abmelden", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (ask != MessageBoxResult.Yes) return;
             LogService.Info("auth", "Abmelden ...");
+            // Sync stops before the session is disposed, as in SwitchSpace.
+            _sync?.StopSync();
             try { _sftp?.Dispose(); } catch { }
             // Lets the following Close actually close the window instead of being redirected to
             // the tray.
