@@ -46,7 +46,7 @@ public sealed class ApiClient
 
         // A body that starts with "{" but is not valid JSON throws here instead of returning a
         // failed AuthResponse.
-        var parsed = JsonDocument.Parse(body);
+        using var parsed = JsonDocument.Parse(body);
         // Missing fields become false, null or 0. A field with the wrong JSON type throws.
         var result = new AuthResponse
         {
@@ -80,7 +80,7 @@ public sealed class ApiClient
             req.Headers.Add("Authorization", $"Bearer {token}");
             var resp = await _http.SendAsync(req);
             if (!resp.IsSuccessStatusCode) return new List<CloudSpace>();
-            var parsed = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+            using var parsed = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             return parsed.RootElement.TryGetProperty("spaces", out var sp) && sp.ValueKind == System.Text.Json.JsonValueKind.Array
                 ? ParseSpaces(sp) : new List<CloudSpace>();
         }
@@ -98,7 +98,7 @@ public sealed class ApiClient
         // Returns (0, 0) on an HTTP error, which the overview shows as 0%. Network errors are not
         // caught here and propagate.
         if (!resp.IsSuccessStatusCode) return (0, 0);
-        var parsed = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+        using var parsed = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
         int diskGb = parsed.RootElement.TryGetProperty("disk_gb", out var d) ? d.GetInt32() : 0;
         int usedMb = parsed.RootElement.TryGetProperty("used_mb", out var u) ? u.GetInt32() : 0;
         return (diskGb, usedMb);
