@@ -319,7 +319,7 @@ namespace JalmeRo.Views
             // Example: 1536 MB used of 10 GB gives 1.5 GB and round(1.5 / 10 * 100) = 15%. A disk
             // size of zero shows 0% instead of dividing by zero.
             var usedGb = Math.Round(_usedMb / 1024.0, 2);
-            var pct = _diskGb > 0 ? (int)Math.Round((double)_usedMb / 1024.0 / _diskGb * 100.0) : 0;
+            var pct = _diskGb > 0 ? (int)Math.Round(_usedMb / 1024.0 / _diskGb * 100.0) : 0;
             SidebarQuotaBar.Value = pct;
             SidebarQuotaTxt.Text = $"{usedGb} GB von {_diskGb} GB";
             SidebarQuotaPct.Text = $"{pct}% belegt";
@@ -339,7 +339,7 @@ namespace JalmeRo.Views
             await NavigateTo(tag);
         }
 
-        private ContentControl GetHost() => (ContentControl)FindName("ContentHost");
+        private ContentControl GetHost() => ContentHost;
 
         private async Task NavigateTo(string tag)
         {
