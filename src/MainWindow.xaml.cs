@@ -258,7 +258,7 @@ namespace JalmeRo.Views
             var cfg = SyncSettings.Load();
             if (!cfg.Enabled) return;
             if (string.IsNullOrEmpty(cfg.LocalFolder)) return;
-            if (!System.IO.Directory.Exists(cfg.LocalFolder)) return;
+            if (!Directory.Exists(cfg.LocalFolder)) return;
             if (_sync == null)
             {
                 _sync = new SyncPage();

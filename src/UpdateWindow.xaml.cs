@@ -44,7 +44,7 @@ namespace JalmeRo.Views
             if (ok)
             {
                 ProgressText.Text = "Installation startet … die App wird neu gestartet.";
-                await System.Threading.Tasks.Task.Delay(800);
+                await Task.Delay(800);
                 Application.Current.Shutdown();
             }
             else

@@ -63,7 +63,7 @@ public sealed class ApiClient
             result.Sftp = ParseSftp(sf);
 
         // Alle Cloud-Speicher des Kontos.
-        if (parsed.RootElement.TryGetProperty("spaces", out var sp) && sp.ValueKind == System.Text.Json.JsonValueKind.Array)
+        if (parsed.RootElement.TryGetProperty("spaces", out var sp) && sp.ValueKind == JsonValueKind.Array)
             result.Spaces = ParseSpaces(sp);
 
         return result;
@@ -81,7 +81,7 @@ public sealed class ApiClient
             var resp = await _http.SendAsync(req);
             if (!resp.IsSuccessStatusCode) return new List<CloudSpace>();
             using var parsed = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-            return parsed.RootElement.TryGetProperty("spaces", out var sp) && sp.ValueKind == System.Text.Json.JsonValueKind.Array
+            return parsed.RootElement.TryGetProperty("spaces", out var sp) && sp.ValueKind == JsonValueKind.Array
                 ? ParseSpaces(sp) : new List<CloudSpace>();
         }
         catch { return new List<CloudSpace>(); }
